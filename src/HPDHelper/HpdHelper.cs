@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using CALTETIXDataCollectionLib.Utils;
 using System;
 using System.Management;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Windows.Devices.Enumeration;
 using Windows.Devices.Sensors;
@@ -135,7 +134,7 @@ namespace DataCollection
 
             try
             {
-                string productName = CALTETIXDataCollectionLib.Utils.ProductUtils.GetProductName();
+                string productName = ProductUtils.GetProductName();
                 bool isNewQGen = string.Compare(productName.Substring(productName.Length - 4), Constants.NEW_MODEL_Q_GEN_BASE) >= 0;
                 Logger.Log(Logger.LogSeverity.Information, $"GetHpdSensorState isNewQGen={isNewQGen}");
 
