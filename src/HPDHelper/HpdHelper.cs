@@ -74,19 +74,19 @@ namespace DataCollection
                 WqlEventQuery query = new WqlEventQuery(
                     $"SELECT * FROM RegistryValueChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND KeyPath='SYSTEM\\\\ControlSet001\\\\Services\\\\SensorService\\\\State\\\\' AND ValueName='{Constants.ISDIMENABLED_REG_VALUE_NAME}'");
                 _hpdstate_dim_watcher = new ManagementEventWatcher(query);
-                _hpdstate_dim_watcher.EventArrived += new EventArrivedEventHandler(RegChangedHandleEvent);
+                _hpdstate_dim_watcher.EventArrived += RegChangedHandleEvent;
                 _hpdstate_dim_watcher.Start();
 
                 query = new WqlEventQuery(
                     $"SELECT * FROM RegistryValueChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND KeyPath='SYSTEM\\\\ControlSet001\\\\Services\\\\SensorService\\\\State\\\\' AND ValueName='{Constants.ISLOCKENABLED_REG_VALUE_NAME}'");
                 _hpdstate_lock_watcher = new ManagementEventWatcher(query);
-                _hpdstate_lock_watcher.EventArrived += new EventArrivedEventHandler(RegChangedHandleEvent);
+                _hpdstate_lock_watcher.EventArrived += RegChangedHandleEvent;
                 _hpdstate_lock_watcher.Start();
 
                 query = new WqlEventQuery(
                     $"SELECT * FROM RegistryValueChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND KeyPath='SYSTEM\\\\ControlSet001\\\\Services\\\\SensorService\\\\State\\\\' AND ValueName='{Constants.ISWAKEENABLED_REG_VALUE_NAME}'");
                 _hpdstate_wake_watcher = new ManagementEventWatcher(query);
-                _hpdstate_wake_watcher.EventArrived += new EventArrivedEventHandler(RegChangedHandleEvent);
+                _hpdstate_wake_watcher.EventArrived += RegChangedHandleEvent;
                 _hpdstate_wake_watcher.Start();
             }
             catch (Exception ex)
@@ -103,19 +103,19 @@ namespace DataCollection
             {
                 if (_hpdstate_dim_watcher != null)
                 {
-                    _hpdstate_dim_watcher.EventArrived -= new EventArrivedEventHandler(RegChangedHandleEvent);
+                    _hpdstate_dim_watcher.EventArrived -= RegChangedHandleEvent;
                     _hpdstate_dim_watcher.Stop();
                     _hpdstate_dim_watcher = null;
                 }
                 if (_hpdstate_lock_watcher != null)
                 {
-                    _hpdstate_lock_watcher.EventArrived -= new EventArrivedEventHandler(RegChangedHandleEvent);
+                    _hpdstate_lock_watcher.EventArrived -= RegChangedHandleEvent;
                     _hpdstate_lock_watcher.Stop();
                     _hpdstate_lock_watcher = null;
                 }
                 if (_hpdstate_wake_watcher != null)
                 {
-                    _hpdstate_wake_watcher.EventArrived -= new EventArrivedEventHandler(RegChangedHandleEvent);
+                    _hpdstate_wake_watcher.EventArrived -= RegChangedHandleEvent;
                     _hpdstate_wake_watcher.Stop();
                     _hpdstate_wake_watcher = null;
                 }
