@@ -135,7 +135,7 @@ namespace DataCollection
             try
             {
                 string productName = ProductUtils.GetProductName();
-                bool isNewQGen = string.Compare(productName.Substring(productName.Length - 4), Constants.NEW_MODEL_Q_GEN_BASE) >= 0;
+                bool isNewQGen = string.Compare(productName.Substring(productName.Length - Constants.NEW_MODEL_Q_GEN_BASE.Length), Constants.NEW_MODEL_Q_GEN_BASE) >= 0;
                 Logger.Log(Logger.LogSeverity.Information, $"GetHpdSensorState isNewQGen={isNewQGen}");
 
                 returnValue = isNewQGen ? GetHpdSensorStateForNewModel() : GetHpdSensorStateForOldModel();
